@@ -112,6 +112,7 @@ namespace BraleVo
                 var result = await Task.Run(() => engine.UpdateAsync(progress, cancel.Token));
                 ReleaseTitle.Text = result.title ?? "Lorrabex2 atualizado";
                 ReleaseNotes.Text = result.notes ?? "Tudo pronto para jogar.";
+                VersionText.Text = "Versão " + result.version;
                 // Kept for ComplementInstaller, which is only called while ready is true.
                 verifiedManifest = result;
                 ready = true;

@@ -54,6 +54,13 @@ namespace BraleVo
                 return;
             try
             {
+                // A copy left by an earlier try is released and deleted first, so only the newest
+                // copy is left for OnClosing to delete.
+                if (videoFile != null)
+                {
+                    BackgroundVideo.Source = null;
+                    File.Delete(videoFile);
+                }
                 // The video plays from a uniquely named temp copy, which is deleted in OnClosing.
                 videoFile = Path.Combine(Path.GetTempPath(), "Bralevo_video_" + Guid.NewGuid().ToString("N") + ".wmv");
                 File.Copy(source, videoFile);

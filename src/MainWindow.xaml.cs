@@ -220,7 +220,7 @@ namespace BraleVo
             HelpPanel.Visibility = help ? Visibility.Visible : Visibility.Collapsed;
         }
 
-        private void PnMouseDown(object sender, MouseButtonEventArgs e)
+        private void Window_MouseDown(object sender, MouseButtonEventArgs e)
         {
             if (e.LeftButton != MouseButtonState.Pressed)
                 return;
